@@ -72,10 +72,10 @@ public class ConnectTests : IDisposable
             ((FormExport) form).Export(file);
             form.Close();
         });
-        host.Run("exportQueryResult", "select 1 as id, 'apple' as name union select 2, 'pear'; select 2 as n");
+        host.Run("exportQueryResult", "select 1 as id, 'apple, \"red\"' as name union select 2, 'pear'; select 2 as n");
         Assert.IsType<FormLoading>(shown[0]);
         Assert.Equal(2, tabs);
-        Assert.Equal(new[] { "id,name", "1,apple", "2,pear" }, File.ReadAllLines(file));
+        Assert.Equal(new[] { "id,name", "1,\"apple, \"\"red\"\"\"", "2,pear" }, File.ReadAllLines(file));
     }
 
     [Fact]
