@@ -150,6 +150,7 @@ namespace Ssms
             writer.Write(rows);
         }
 
+        // A message: its type, then its packets' bodies (so payload offsets are one higher); null once the client has gone
         private static byte[] Receive(Stream stream)
         {
             var reader = new BinaryReader(stream);
