@@ -172,7 +172,7 @@ namespace SqlSharp
                 }
                 // The key is the language prefix plus the menu name, for example "en" and "Tools"
                 // give "enTools".
-                localeName = resourceManager.GetString(key);
+                localeName = resourceManager.GetString(key) ?? name;
 
             }
             catch
@@ -190,6 +190,10 @@ namespace SqlSharp
         {
             try
             {
+                var es = ServiceCache.GetObjectExplorer() as IObjectExplorerService;
+                ((IObjectExplorerEventProvider) es.GetService(typeof (IObjectExplorerEventProvider))).SelectionChanged -=
+                    Provider_SelectionChanged;
+
                 switch (disconnectMode)
                 {
                     case ext_DisconnectMode.ext_dm_HostShutdown:
@@ -352,7 +356,7 @@ namespace SqlSharp
             if (cwi == null) return string.Empty;
             var uci = cwi.UIConnectionInfo;
 
-            if (uci.UserName == (Dns.GetHostName() + "\\" + Environment.UserName))
+            if (uci.UserName == (Environment.UserDomainName + "\\" + Environment.UserName))
             {
                 return string.Format("Server={0};Integrated Security=true;Database={1};",
                                      uci.ServerName,uci.AdvancedOptions["DATABASE"]);

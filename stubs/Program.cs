@@ -21,14 +21,15 @@ namespace Ssms
     {
         private static readonly SqlServer Server = new SqlServer();
         public readonly CommandBars Bars = new CommandBars { new CommandBar { Name = "MenuBar" } };
-        public readonly DTE2 Dte = new DTE2 { Commands = new Commands2(), ActiveDocument = new Document(), LocaleID = 1033 };
+        public readonly DTE2 Dte = new DTE2 { Commands = new Commands2(), ActiveDocument = new Document() };
         private readonly Dictionary<string, HierarchyObject> menuHandlers = new Dictionary<string, HierarchyObject>();
         private readonly IDTExtensibility2 addIn;
         private HierarchyObject menuHandler;
         private Array custom;
 
-        public Host(IDTExtensibility2 addIn)
+        public Host(IDTExtensibility2 addIn, int localeId = 1033)
         {
+            Dte.LocaleID = localeId;
             foreach (var name in new[] { "Tools", "Help" })
             {
                 Bars.Add(new CommandBar { Name = name });

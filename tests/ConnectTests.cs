@@ -47,6 +47,7 @@ public class ConnectTests : IDisposable
     public void StartupAddsTheButtonsAndMenuItemsAndUnloadRemovesThem()
     {
         Assert.Equal("MenuBar: Tools | Help\nTools: SQL# Options...\nHelp: About SQL#\nSQL Editor: Select In | Export Query Result\n", host.Print());
+        Assert.Equal(host.Print(), new Host(new Connect(), 1036).Print());
         Assert.Equal(16, ((CommandBarButton) host.Bars["SQL Editor"].Controls[0]).Picture.Width);
         host.Unload();
         Assert.Equal("MenuBar: Tools | Help\nTools: \nHelp: \nSQL Editor: \n", host.Print());
