@@ -52,6 +52,7 @@ namespace SqlSharp
         private DTE2 dte;
         private int exportStatus;
         private DataSet dtExport;
+        private IObjectExplorerEventProvider provider;
 
 
         #region event
@@ -63,7 +64,7 @@ namespace SqlSharp
                 dte = (DTE2) application;
                 addInInstance = (AddIn) addInInst;
                 var es = ServiceCache.GetObjectExplorer() as IObjectExplorerService;
-                var provider = (IObjectExplorerEventProvider) es.GetService(typeof (IObjectExplorerEventProvider));
+                provider = (IObjectExplorerEventProvider) es.GetService(typeof (IObjectExplorerEventProvider));
                 provider.SelectionChanged += Provider_SelectionChanged;
 
                 CommandHelper.DTE = dte;
@@ -190,9 +191,7 @@ namespace SqlSharp
         {
             try
             {
-                var es = ServiceCache.GetObjectExplorer() as IObjectExplorerService;
-                ((IObjectExplorerEventProvider) es.GetService(typeof (IObjectExplorerEventProvider))).SelectionChanged -=
-                    Provider_SelectionChanged;
+                provider.SelectionChanged -= Provider_SelectionChanged;
 
                 switch (disconnectMode)
                 {
