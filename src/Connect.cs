@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Diagnostics;
-using System.Net;
 using System.Reflection;
 using System.Resources;
 using System.Runtime.InteropServices;
