@@ -124,7 +124,8 @@ namespace SqlSharp
                 Command cmd = cmds.AddNamedCommand2(addInInstance, cmdName, menuText, "", true, 0, ref contextGuids,
                                                     (int) vsCommandStatus.vsCommandStatusSupported +
                                                     (int) vsCommandStatus.vsCommandStatusEnabled,
-                                                    2, vsCommandControlType.vsCommandControlTypeButton);
+                                                    (int) vsCommandStyle.vsCommandStyleText,
+                                                    vsCommandControlType.vsCommandControlTypeButton);
 
                 if (cmd != null && parentPopup != null)
                 {

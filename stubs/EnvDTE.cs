@@ -102,6 +102,8 @@ namespace EnvDTE
 
 namespace EnvDTE80
 {
+    public enum vsCommandStyle { vsCommandStyleText = 2 }
+
     public class DTE2
     {
         public Commands Commands;
