@@ -439,7 +439,7 @@ namespace SqlSharp
             if (string.IsNullOrEmpty(content)) return;
 
             // Leading and trailing newline characters are trimmed first and carriage returns
-            // after, so a trailing "\r\n" leaves a trailing "\r" behind.
+            // after, so a leading "\r\n" leaves its "\n" behind.
             content = content.Trim(new[] {'\n'}).Trim(new[] {'\r'});
             // Each line break becomes a quote, comma and break, so "a\r\nb" turns into
             // "'a',\r\n'b'" once wrapped in outer quotes.
