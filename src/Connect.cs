@@ -50,7 +50,7 @@ namespace SqlSharp
         private AddIn addInInstance;
         private DTE2 dte;
         private int exportStatus;
-        private DataSet dtExport;
+        private DataSet dsExport;
         private IObjectExplorerEventProvider provider;
 
 
@@ -467,17 +467,17 @@ namespace SqlSharp
             exportStatus = 1;
             // Results from an earlier export are cleared so a failed or empty run cannot show
             // stale data.
-            dtExport = null;
+            dsExport = null;
 
             var loadingForm = new FormLoading(ExportData, new[] { connStr, content });
-            // The dialog blocks until ExportData has run, so dtExport is read only after the
+            // The dialog blocks until ExportData has run, so dsExport is read only after the
             // loading form closes.
             loadingForm.ShowDialog();
 
             exportStatus = 2;
-            if (dtExport != null)
+            if (dsExport != null)
             {
-                var formExport = new FormExport(dtExport);
+                var formExport = new FormExport(dsExport);
                 formExport.ShowDialog();
             }
         }
@@ -489,7 +489,7 @@ namespace SqlSharp
             var args = (string[])argument;
             var helper = new DbHelper("System.Data.SqlClient", args[0]);
 
-            dtExport = helper.ExecuteDataSet(args[1]);
+            dsExport = helper.ExecuteDataSet(args[1]);
         }
 
         private void ExecOptions()
